@@ -244,6 +244,7 @@ namespace com.zalsalio.kabala.commons
                 reqStream.Write(byteBuffer, 0, bytesRead);
 
             reqStream.Write(EndBoundaryBytes, 0, EndBoundaryBytes.Length);
+            reqStream.Close();
 
             KHttpResponse httpResponse = handleResponse(httpWebRequest);
 

@@ -50,6 +50,11 @@ namespace com.zalsalio.kabala
 		public Dictionary<string, object> ext { set; get; }
 
 		/// <summary>
+		/// 负载用户所在时区
+		/// </summary>
+		public string timezone { set; get; }
+
+		/// <summary>
 		/// 相关信息
 		/// </summary>
 		/// <returns></returns>

@@ -214,7 +214,7 @@ namespace kabala.sdk
         public static bool copy(List<String> pathArray, List<String> destArray)
         {
             // Failure throws; a return value is always true.
-            String data = KabalaSpace.copy(pathArray, destArray);
+            String data = KabalaSpace.copy(pathArray, destArray[0]);
             ResponseJSON.toDataString(data); //只是检测业务是否成功,而返回结果没有意义
             return true;
         }

@@ -109,6 +109,25 @@ namespace kabala.sdk.bean
         public String expiredtime { get; set; }
     }
 
+    /// <summary>
+    /// Reply of askdownload: the URL the content is read from.
+    /// </summary>
+    public class Download
+    {
+        public String url { get; set; }
+    }
+
+    /// <summary>
+    /// Helper task data that comes with the login data: the control server, the task's token
+    /// service path and the callback path.
+    /// </summary>
+    public class KabalaHelper
+    {
+        public String ctrlsrv { get; set; }
+        public String tokensrv { get; set; }
+        public String callback { get; set; }
+    }
+
     public class UserInfo
     {
         public String tenantid;  //公司id
