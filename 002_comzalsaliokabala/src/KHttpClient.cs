@@ -258,6 +258,11 @@ namespace com.zalsalio.kabala
                 byte[] bytes = Encoding.UTF8.GetBytes(sb.ToString());
                 sendRequestBody(req, bytes);
             }
+            else {
+                // An empty body still sends Content-Length: 0, which Mono leaves out otherwise and
+                // servers then refuse with 411.
+                sendRequestBody(req, new byte[0]);
+            }
             return handleResponse(req);
         }
         private static bool CheckValidationResult(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors) {
