@@ -14,6 +14,10 @@ namespace kabalahelper
         /// Command-line prefix that this helper recognises.
         /// </summary>
         public static string protocol = "kabala://op/";
+        /// <summary>
+        /// Milliseconds in one second, for Thread.Sleep.
+        /// </summary>
+        public const int SLEEP_TIME_SECOND = 1000;
         public static string ModifyFilename = "";
         public static int Timeout = 0;
         public static string SpacePath = "";

@@ -32,6 +32,13 @@ namespace kabalahelper
         {
             try
             {
+                // The current user's classes: .kcloud files open with this program.
+                string exe = System.Reflection.Assembly.GetEntryAssembly().Location;
+                using (RegistryKey ext = Registry.CurrentUser.CreateSubKey("Software\\Classes\\.kcloud"))
+                    ext.SetValue("", "kabala.kcloud");
+                using (RegistryKey command = Registry.CurrentUser.CreateSubKey("Software\\Classes\\kabala.kcloud\\shell\\open\\command"))
+                    command.SetValue("", "\"" + exe + "\" \"%1\"");
+                KLogs.info("registerkcloud", exe);
             }
             catch(Exception re)
             {

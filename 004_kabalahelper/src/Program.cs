@@ -22,6 +22,15 @@ namespace kabalahelper
         {
             if (args == null || args.Length == 0 || args[0] == null || args[0].Length == 0)
                 return;
+
+            if (KCloudFileProgram.isRegisterKCloud(args))
+            {
+                KCloudFileProgram.registerkcloud();
+                return;
+            }
+            // A .kcloud file holds a kabala:// link, which runs as if it were given.
+            if (KCloudFileProgram.isOpenKCloudFile(args))
+                args = new string[] { KFileTools.readContentUTF8(args[0]).Trim() };
            
             if (args.Length == 2)
             {

@@ -82,9 +82,9 @@ namespace kabalahelper
             {
                 if (url.StartsWith("https"))
                 {
-                    return "https://" + url.Substring(5, n - 5);
+                    return "https://" + url.Substring(8, n - 8);
                 } else if (url.StartsWith("http")) {
-                    return "http://" + url.Substring(4, n - 4);
+                    return "http://" + url.Substring(7, n - 7);
                 }
                 return "";
             }
@@ -207,7 +207,12 @@ namespace kabalahelper
             {
                 if (KFileTools.isFile(localpath) || KFileTools.isDir(localpath))
                 {
-                    System.Diagnostics.Process.Start(localpath);
+                    // Mono can't shell-execute a data file or folder, so there the system's opener
+                    // xdg-open is started with it.
+                    if (Type.GetType("Mono.Runtime") != null)
+                        System.Diagnostics.Process.Start("xdg-open", quoteArg(localpath));
+                    else
+                        System.Diagnostics.Process.Start(localpath);
                 } else
                 {
                     KDialogTools.message(localpath + "不是文件或者文件夹");

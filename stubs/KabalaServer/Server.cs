@@ -1,7 +1,9 @@
 // Stand-in for the KabalaESS server, which can't be had here. It is not the real server: a small
 // HttpListener program on 127.0.0.1 that does the work the SDK asks for on a root folder, where
 // each subfolder is a space. Users come from users.json; node history, metadata, the sync log and
-// edit locks are kept in <root>/.kabala/. Start: mono KabalaServer.exe <port> <root> [users.json]
+// edit locks are kept in <root>/.kabala/. It also plays the web page's part for the helper program:
+// POST /helper/task makes a helper task and answers its kabala:// link.
+// Start: mono KabalaServer.exe <port> <root> [users.json]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -44,6 +46,12 @@ namespace KabalaServer
         public Dictionary<string, string> locks = new Dictionary<string, string>();
     }
 
+    class HelperTask
+    {
+        public string userid, op, folder, isfile;
+        public List<string> paths;
+    }
+
     class UploadSession
     {
         public string token, filepath, md5, userid, baseurl;
@@ -55,6 +63,7 @@ namespace KabalaServer
     public class Server
     {
         public const string SPACE_API = "/zalsalio/api/web/api/space";
+        public const string HELPER_CALLBACK = "/zalsalio/api/web/api/kabalahelper";
 
         private readonly HttpListener listener = new HttpListener();
         private readonly string root, dataDir;
@@ -64,6 +73,7 @@ namespace KabalaServer
         private readonly Dictionary<string, string[]> keys = new Dictionary<string, string[]>(); // id -> {secret, userid}
         private readonly Dictionary<string, string> downloads = new Dictionary<string, string>(); // token -> file
         private readonly Dictionary<string, UploadSession> uploads = new Dictionary<string, UploadSession>();
+        private readonly Dictionary<string, HelperTask> tasks = new Dictionary<string, HelperTask>();
         public readonly string Url;
 
         public static void Main(string[] args)
@@ -134,6 +144,16 @@ namespace KabalaServer
                     Reply(c, Login(form));
                     return;
                 }
+                if (path == "/helper/task")
+                {
+                    Reply(c, NewTask(form, "http://" + c.Request.Url.Authority));
+                    return;
+                }
+                if (path.StartsWith("/helper/login/"))
+                {
+                    Reply(c, TaskLogin(path.Substring("/helper/login/".Length), "http://" + c.Request.Url.Authority));
+                    return;
+                }
                 string userid = Verify(c, form);
                 if (userid == null)
                 {
@@ -171,6 +191,25 @@ namespace KabalaServer
                     {
                         return Ok(SpaceOp(Arg(form, "op"), form, userid, baseUrl));
                     }
+                case HELPER_CALLBACK:
+                    lock (sync)
+                    {
+                        string filepath = Arg(form, "filepath"), token;
+                        if (Arg(form, "op") != "relaseModify") throw new Exception("未知操作");
+                        if (state.locks.TryGetValue(filepath, out token) && token == Arg(form, "uptoken"))
+                        {
+                            state.locks.Remove(filepath);
+                            Log("unlock", filepath, userid);
+                        }
+                        return Ok("");
+                    }
+            }
+            if (path.StartsWith("/helper/token/"))
+            {
+                lock (sync)
+                {
+                    return Ok(TaskData(path.Substring("/helper/token/".Length), userid, baseUrl));
+                }
             }
             throw new Exception("请求的地址不存在: " + path);
         }
@@ -231,6 +270,89 @@ namespace KabalaServer
             Dictionary<string, object> payload = form.Count == 0 ? null : form.ToDictionary(kv => kv.Key, kv => (object)kv.Value);
             string resource = KabalaSign.getCanonicalizedResource(c.Request.Url.ToString(), payload);
             return KabalaSign.toSignature(c.Request.HttpMethod, date, resource, key[0]) == idsig.Substring(colon + 1) ? key[1] : null;
+        }
+
+        // ===================== helper tasks
+
+        /// <summary>
+        /// The web page's part: a task for the helper (op open, modify, download, diff or upload, and
+        /// the space paths it is about), answered with its kabala:// link.
+        /// </summary>
+        private JObject NewTask(Dictionary<string, string> form, string baseUrl)
+        {
+            User u = users.FirstOrDefault(x => x.userid == Arg(form, "userid"));
+            if (u == null || u.password != Arg(form, "password"))
+            {
+                return Error("用户名或密码错误");
+            }
+            HelperTask task = new HelperTask { userid = u.userid, op = Arg(form, "op"), paths = Paths(form, "paths"), folder = Arg(form, "folder"), isfile = Arg(form, "isfile") ?? "true" };
+            string id = KStringTools.randomId();
+            lock (sync)
+            {
+                tasks[id] = task;
+            }
+            return Ok("kabala://op/" + Convert.ToBase64String(Encoding.UTF8.GetBytes(baseUrl + "/helper/login/" + id)));
+        }
+
+        /// <summary>The link's URL: the login data of the task's user, with the helper's servers.</summary>
+        private JObject TaskLogin(string id, string baseUrl)
+        {
+            HelperTask task;
+            lock (sync)
+            {
+                if (!tasks.TryGetValue(id, out task)) return Error("任务不存在");
+            }
+            JObject data = JObject.FromObject(NewAccess(users.First(x => x.userid == task.userid)));
+            data["ctrlsrv"] = baseUrl;
+            data["tokensrv"] = "/helper/token/" + id;
+            data["callback"] = HELPER_CALLBACK;
+            return Ok(data);
+        }
+
+        /// <summary>The task as the helper reads it: {op, token, data}.</summary>
+        private JObject TaskData(string id, string userid, string baseUrl)
+        {
+            HelperTask task;
+            if (!tasks.TryGetValue(id, out task) || task.userid != userid) throw new Exception("任务不存在");
+            string path = task.paths[0];
+            JObject reply = new JObject { { "op", task.op }, { "token", "" } };
+            switch (task.op)
+            {
+                case "open":
+                case "modify":
+                    {
+                        Node node = NodeOf(path, false) ?? throw new Exception("节点不存在: " + path);
+                        reply["data"] = new JObject { { "spacepath", path }, { "datadownload", node.isfile ? AskDownload(path, null, baseUrl) : "" }, { "datasize", node.datasize }, { "datahash", node.datahash } };
+                        if (task.op == "modify")
+                        {
+                            // The edit lock, released by the callback with this token.
+                            string token;
+                            if (state.locks.TryGetValue(path, out token)) throw new Exception("文件已被锁定: " + path);
+                            token = KStringTools.randomId();
+                            state.locks[path] = token;
+                            reply["token"] = token;
+                            Log("lock", path, userid);
+                        }
+                        return reply;
+                    }
+                case "download":
+                    reply["data"] = new JObject { { "folder", task.folder ?? KFileTools.getParentPath(path) }, { "paths", new JArray(task.paths) } };
+                    return reply;
+                case "diff":
+                    {
+                        Node node = NodeOf(path, false) ?? throw new Exception("节点不存在: " + path);
+                        if (node.versions.Count < 2) throw new Exception("没有历史版本: " + path);
+                        KVersion one = node.versions[0], two = node.versions[1];
+                        reply["data"] = new JObject {
+                            { "file1", new JObject { { "spacepath", path }, { "datadownload", AskDownload(path, one.datahash, baseUrl) }, { "datasize", one.datasize } } },
+                            { "file2", new JObject { { "datadownload", AskDownload(path, two.datahash, baseUrl) }, { "datasize", two.datasize } } } };
+                        return reply;
+                    }
+                case "upload":
+                    reply["data"] = new JObject { { "dirpath", path }, { "isfile", task.isfile } };
+                    return reply;
+            }
+            throw new Exception("未知操作: " + task.op);
         }
 
         // ===================== space operations
