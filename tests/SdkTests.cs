@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using com.zalsalio.kabala;
 using com.zalsalio.kabala.commons;
 using kabala.sdk;
@@ -164,6 +165,9 @@ namespace kabala.tests
 
             string local = Path.Combine(Path.GetTempPath(), "kabala-" + KStringTools.randomId()) + "/d/data.bin";
             long reported = 0;
+            // The 100 ms report throttle is static and an earlier test's download may have just
+            // reported; the tests run one at a time, so waiting past it lets this download report.
+            Thread.Sleep(200);
             Assert.Equal(KabalaDownload.DOWNLOAD_DEFAULT, new KabalaDownload().download(local, url, content.Length, (s, e) => reported = e.dataread));
             Assert.Equal(content, File.ReadAllBytes(local));
             Assert.True(reported > 0);
