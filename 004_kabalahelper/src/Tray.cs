@@ -17,6 +17,8 @@ namespace kabalahelper
             notifyIcon.Icon = SystemIcons.Application;
             notifyIcon.Text = Util.CompanyName;
             notifyIcon.Visible = true;
+            // The program ends through Environment.Exit: let the icon go while the X connection is still open.
+            System.AppDomain.CurrentDomain.ProcessExit += (sender, e) => notifyIcon.Dispose();
         }
 
         public static void ShowSuccessInfo(string title, string text)
