@@ -75,9 +75,9 @@ namespace kabalahelper
                 foreach (string file in files)
                 {
                     long filemtime = KFileTools.getModifyTime(file);
-                    // The modify time is read as a UTC file time before it is compared with local
-                    // now.
-                    DateTime filemdate =  DateTime.FromFileTimeUtc(filemtime);
+                    // The modify time, a UTC file time, is turned into local time to compare with
+                    // local now.
+                    DateTime filemdate =  DateTime.FromFileTime(filemtime);
                     int diff = KTimeTools.DayDiff(filemdate, DateTime.Now);
                     // A configured day count of zero or less selects every file.
                     if (diff >= day)

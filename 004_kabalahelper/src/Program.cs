@@ -275,7 +275,16 @@ namespace kabalahelper
 
             String exeparentpath = KCommonTools.getExeParentPath();
 
-            String localpath = KFileTools.getParentPath(exeparentpath) + "/datas/preview/" + md5;
+            String previewpath = KFileTools.getParentPath(exeparentpath) + "/datas/preview";
+
+            String localpath = previewpath + "/" + md5;
+
+            // The hash names a folder inside the preview cache; one that leads out of it is refused.
+            if (!Path.GetFullPath(localpath).StartsWith(Path.GetFullPath(previewpath) + Path.DirectorySeparatorChar))
+            {
+                KDialogTools.message("文件MD5不正确");
+                return;
+            }
 
             if (!KFileTools.isDir(localpath))
             {
@@ -454,6 +463,8 @@ namespace kabalahelper
                     catch (Exception e)
                     {
                         Tray.ShowErrorInfo(Util.CompanyName+"在线修改","文件("+KFileTools.getName(filepath)+")上传失败," + e.Message);
+
+                        doUpload("是否重新上传文件(" + KFileTools.getName(filepath) + ")");
                     }
                 }
                 else
@@ -518,6 +529,8 @@ namespace kabalahelper
                         catch (Exception e)
                         {
                             Tray.ShowErrorInfo(Util.CompanyName+"在线修改", "文件(" + KFileTools.getName(filepath) + ")上传失败," + e.Message);
+
+                            doUpload("是否重新上传文件(" + KFileTools.getName(filepath) + ")");
                         }
                     }
                     else{
