@@ -82,6 +82,21 @@ namespace kabala.tests
             }
         }
 
+        /// <summary>A GET of the API client carries its parameters in the query string.</summary>
+        [Fact]
+        public void GetSendsParametersInQuery()
+        {
+            using (Loopback server = new Loopback(c =>
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(c.Request.RawUrl);
+                c.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            }))
+            {
+                Dictionary<string, object> payload = new Dictionary<string, object> { { "op", "x" }, { "path", Uri.EscapeDataString("@a b") } };
+                Assert.Equal("/q?op=x&path=%40a%20b", HttpTools.DoGet(server.Url + "q", payload, false));
+            }
+        }
+
         /// <summary>Signing rules: the canonical resource, and a call the server can't verify gets 401.</summary>
         [Fact]
         public void SignatureIsCheckedByTheServer()
@@ -148,6 +163,7 @@ namespace kabala.tests
             Node withMeta = SpaceManage.setmeta("@photos/readme.txt", "{\"tag\":\"red\"}");
             Assert.Equal("red", withMeta.meta["tag"]);
             Assert.Equal("red", SpaceManage.listdir("@photos", true)[0].meta["tag"]);
+            Assert.Equal("a&b=c d", SpaceManage.setmeta("@photos/readme.txt", "{\"tag\":\"a&b=c d\"}").meta["tag"]);
 
             Assert.True(SpaceManage.deletes(new List<string> { "@docs/c", "@photos/readme.txt" }));
             Assert.Equal(new[] { "@docs/sub", "@docs/readme.txt" }, SpaceManage.listdir("@docs").Select(n => n.path));

@@ -61,8 +61,8 @@ namespace com.zalsalio.kabala
 		public override string ToString()
 		{
 			// Null members print as empty text, so logging a partly filled Access does not throw
-			// on them.
-			return "accesskey:" + (accesskey==null ? "" : accesskey.ToString()) + ";tenantid:" + tenantid + ";userid:" + userid + ";username:" + username + ";apps:" + (apps == null ? "" : apps.ToString()) + ";spaces:" + (spaces == null ? "" : spaces.ToString());
+			// on them; each app and space prints its own text.
+			return "accesskey:" + (accesskey==null ? "" : accesskey.ToString()) + ";tenantid:" + tenantid + ";userid:" + userid + ";username:" + username + ";apps:" + (apps == null ? "" : string.Join(",", apps)) + ";spaces:" + (spaces == null ? "" : string.Join(",", spaces));
 		}
 
 	}
@@ -92,7 +92,7 @@ namespace com.zalsalio.kabala
 		/// app to string
 		/// </summary>
 		/// <returns></returns>
-		public String ToString()
+		public override String ToString()
 		{
 			return "{appid:" + appid + "," + "appname:" + appname + "," + "appimg:" + appimg + ";appindex" + appindex + "}";
 		}

@@ -47,19 +47,31 @@ namespace com.zalsalio.kabala
             request.ContentType = "multipart/form-data; " + "boundary=" + boundary;
             request.SendChunked = true;// 使用分段发送格式
             request.Method = method;
-
-            Stream requestStream = request.GetRequestStream();// 发送请求体, 至此已经与服务器建立连接
-            requestStream.Write(beginBoundary, 0, beginBoundary.Length);// 写入文件之间的分隔符
-            requestStream.Write(fileHaders, 0, fileHaders.Length);// 写入文件头
-            byte[] bytes = new byte[1024 * 4];
-            using (stream) {
-                int size = -1;
-                while ((size = stream.Read(bytes, 0, bytes.Length)) != 0) {
-                    requestStream.Write(bytes, 0, size);// 不停的读取文件并写入请求流
+            // The host's persistent headers and the given ones go out as in getHttpRequest.
+            foreach (Dictionary<string, string> set in new Dictionary<string, string>[] { getPersistHeaders(url), headers }) {
+                if (set != null) {
+                    foreach (string key in set.Keys) {
+                        addRequestHeader(request, key, set[key]);
+                    }
                 }
             }
-            requestStream.Write(endBoundary, 0, endBoundary.Length);// 一个请求可能发送多个文件, 最后一个文件的结尾需要添加分隔符的结尾以表示文件结束
-            requestStream.Close();
+
+            Stream requestStream = request.GetRequestStream();// 发送请求体, 至此已经与服务器建立连接
+            try {
+                requestStream.Write(beginBoundary, 0, beginBoundary.Length);// 写入文件之间的分隔符
+                requestStream.Write(fileHaders, 0, fileHaders.Length);// 写入文件头
+                byte[] bytes = new byte[1024 * 4];
+                using (stream) {
+                    int size = -1;
+                    while ((size = stream.Read(bytes, 0, bytes.Length)) != 0) {
+                        requestStream.Write(bytes, 0, size);// 不停的读取文件并写入请求流
+                    }
+                }
+                requestStream.Write(endBoundary, 0, endBoundary.Length);// 一个请求可能发送多个文件, 最后一个文件的结尾需要添加分隔符的结尾以表示文件结束
+            }
+            finally {
+                requestStream.Close();
+            }
 
             return handleResponse(request);
         }
@@ -190,7 +202,6 @@ namespace com.zalsalio.kabala
         /// <returns></returns>
         public static KHttpResponse doGet(string url,
             Dictionary<string, object> reqParams, Dictionary<string, string> reqHeaders, int connectTimeout, int readTimeout) {
-            HttpWebRequest req = getHttpRequest(url, "get", "text/html;charset=utf-8", reqHeaders, connectTimeout, readTimeout);
             if (reqParams != null && reqParams.Count > 0) {
                 Dictionary<string, object>.KeyCollection keys = reqParams.Keys;
                 StringBuilder sb = new StringBuilder();
@@ -200,9 +211,10 @@ namespace com.zalsalio.kabala
                     }
                     sb.Append(key).Append("=").Append(reqParams[key]);
                 }
-                byte[] bytes = Encoding.UTF8.GetBytes(sb.ToString());
-                sendRequestBody(req, bytes);
+                // A GET carries no body: the parameters go in the query string.
+                url += (url.IndexOf('?') < 0 ? "?" : "&") + sb.ToString();
             }
+            HttpWebRequest req = getHttpRequest(url, "get", "text/html;charset=utf-8", reqHeaders, connectTimeout, readTimeout);
             return handleResponse(req);
         }
 
@@ -276,7 +288,7 @@ namespace com.zalsalio.kabala
                 request.ProtocolVersion = HttpVersion.Version11;
                 ServicePointManager.ServerCertificateValidationCallback =
                 new RemoteCertificateValidationCallback(CheckValidationResult);
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             }
             request.Method = method;
             request.Timeout = connectTimeout;//设置HttpWebRequest的Timeout属性

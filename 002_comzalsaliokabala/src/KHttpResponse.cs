@@ -14,6 +14,7 @@ namespace com.zalsalio.kabala
                 throw new Exception("服务器无响应!");
             }
             m_response = response;
+            m_request = request;
         }
 
         /// <summary>

@@ -241,9 +241,9 @@ namespace com.zalsalio.kabala
 			dps.Add("op", "dosetmetas");
 			// A single path goes under the key "paths", not a JSON array.
 			dps.Add("paths", Uri.EscapeDataString(path == null ? "" : path));
-			// metajson is passed as given, without escaping. The signature covers its
+			// metajson is escaped like every other value. The signature covers its
 			// percent-decoded form, and a null value is left out of it.
-			dps.Add("meta", metajson);
+			dps.Add("meta", Uri.EscapeDataString(metajson == null ? "" : metajson));
 
 			String dapi = KabalaBase.spacepath2apiurl(path);
 			String req = HttpTools.DoPost(dapi, dps, true);

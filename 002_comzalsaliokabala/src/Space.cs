@@ -29,7 +29,7 @@ namespace com.zalsalio.kabala
 
         public string registerdriver { get; set; }//接驳驱动 provider,hdfs,nativefs
 
-        public string ToString() {
+        public override string ToString() {
             return "{spaceid:" + spaceid
                 + ",spacename:" + spacename
                 + ",spaceapi:" + spaceapi
