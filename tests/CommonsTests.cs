@@ -45,14 +45,15 @@ namespace kabala.tests
                     Answer(c, 404, "gone");
                     return;
                 }
-                Answer(c, 200, c.Request.HttpMethod + " " + c.Request.Headers["x-k"] + " " + body);
+                Answer(c, 200, c.Request.HttpMethod + " " + c.Request.Headers["x-k"] + " " + body + c.Request.Url.Query);
             }))
             {
-                Dictionary<string, object> form = new Dictionary<string, object> { { "a", "1" }, { "b", "2" } };
+                Dictionary<string, object> form = new Dictionary<string, object> { { "a", "1" }, { "b", "x&y=z" } };
                 Dictionary<string, string> headers = new Dictionary<string, string> { { "x-k", "v" } };
                 Assert.Equal("GET v", KHttpClient.doGet(server.Url + "echo", null, headers).getResponseString());
-                Assert.Equal("POST v a=1&b=2", KHttpClient.doPost(server.Url + "echo", form, headers).getResponseString());
-                Assert.Equal("DELETE v {\"a\":\"1\",\"b\":\"2\"}", KHttpClient.doDelete(server.Url + "echo", form, headers).getResponseString());
+                Assert.Equal("GET v ?a=1&b=x%26y%3Dz", KHttpClient.doGet(server.Url + "echo", form, headers).getResponseString());
+                Assert.Equal("POST v a=1&b=x%26y%3Dz", KHttpClient.doPost(server.Url + "echo", form, headers).getResponseString());
+                Assert.Equal("DELETE v {\"a\":\"1\",\"b\":\"x&y=z\"}", KHttpClient.doDelete(server.Url + "echo", form, headers).getResponseString());
                 Assert.Equal("PUT v 0123456789", KHttpClient.doPutStream(server.Url + "echo", headers, new MemoryStream(content)).getResponseString());
 
                 string upload = KHttpClient.doUpload(server.Url + "echo", "POST", headers, null, new MemoryStream(content)).getResponseString();
@@ -74,6 +75,8 @@ namespace kabala.tests
                 Assert.Contains("(404)", e.Message);
                 Assert.Contains("gone", e.Message);
             }
+            // With no server to answer, the call itself fails.
+            Assert.Throws<WebException>(() => KHttpClient.doGet("http://127.0.0.1:" + Loopback.FreePort() + "/"));
         }
 
         /// <summary>Job 20: KSQLiteTools on a temporary database under Mono.</summary>
@@ -96,7 +99,7 @@ namespace kabala.tests
             Assert.Equal(new[] { "2", "Bob" }, rows[1]);
             List<Dictionary<string, object>> json = KSQLiteTools.execuQueryJSON(db, "select name from person where id = 2");
             Assert.Equal("Bob", json[0]["name"]);
-            Assert.Equal(2, KSQLiteTools.countQuery(db, "update person set name = 'x'"));
+            Assert.Equal(2, KSQLiteTools.countQuery(db, "select count(*) from person"));
 
             // Failures are logged and give null, not an exception.
             Assert.False(KSQLiteTools.existTable(db, "nothing"));

@@ -36,7 +36,7 @@ namespace com.zalsalio.kabala.commons
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CheckValidationResult);
                 httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
                 httpWebRequest.ProtocolVersion = HttpVersion.Version11;
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             }
             else
             {
@@ -94,36 +94,42 @@ namespace com.zalsalio.kabala.commons
             }
 
             reqStream = httpWebRequest.GetRequestStream();
-
-            //写文件前的参数传递
-            if (httpmutliform != null && httpmutliform.Count > 0)
+            try
             {
-                string stringKeyHeader = "\r\n--" + boundary +
-                                         "\r\nContent-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}\r\n";
-
-                foreach (byte[] formbytes in from key in (from string key in httpmutliform.Keys select key)
-                                            select String.Format(stringKeyHeader, key, httpmutliform[key])
-                                                into formitem
-                                                select System.Text.Encoding.UTF8.GetBytes(formitem))
+                //写文件前的参数传递
+                if (httpmutliform != null && httpmutliform.Count > 0)
                 {
-                    reqStream.Write(formbytes, 0, formbytes.Length);
+                    string stringKeyHeader = "\r\n--" + boundary +
+                                             "\r\nContent-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}\r\n";
+
+                    foreach (byte[] formbytes in from key in (from string key in httpmutliform.Keys select key)
+                                                select String.Format(stringKeyHeader, key, httpmutliform[key])
+                                                    into formitem
+                                                    select System.Text.Encoding.UTF8.GetBytes(formitem))
+                    {
+                        reqStream.Write(formbytes, 0, formbytes.Length);
+                    }
                 }
+
+                string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
+                byte[] formitembytes1 = Encoding.UTF8.GetBytes(string.Format(headerTemplate, "file", "file"));
+
+                reqStream.Write(formDataBegin, 0, formDataBegin.Length);
+                reqStream.Write(formitembytes1, 0, formitembytes1.Length);
+
+                byte[] byteBuffer = new byte[1024];
+                int bytesRead = 0;
+
+                while ((bytesRead = stream.Read(byteBuffer, 0, byteBuffer.Length)) != 0)
+                    reqStream.Write(byteBuffer, 0, bytesRead);
+
+
+                reqStream.Write(formDataEnd, 0, formDataEnd.Length);
             }
-
-            string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
-            byte[] formitembytes1 = Encoding.UTF8.GetBytes(string.Format(headerTemplate, "file", "file"));
-
-            reqStream.Write(formDataBegin, 0, formDataBegin.Length);
-            reqStream.Write(formitembytes1, 0, formitembytes1.Length);
-
-            byte[] byteBuffer = new byte[1024];
-            int bytesRead = 0;
-
-            while ((bytesRead = stream.Read(byteBuffer, 0, byteBuffer.Length)) != 0)
-                reqStream.Write(byteBuffer, 0, bytesRead);
-
-
-            reqStream.Write(formDataEnd, 0, formDataEnd.Length);
+            finally
+            {
+                reqStream.Close();
+            }
 
             KHttpResponse httpResponse = handleResponse(httpWebRequest);
 
@@ -169,12 +175,18 @@ namespace com.zalsalio.kabala.commons
             }
 
             reqStream = httpWebRequest.GetRequestStream();
+            try
+            {
+                byte[] byteBuffer = new byte[1024];
+                int bytesRead = 0;
 
-            byte[] byteBuffer = new byte[1024];
-            int bytesRead = 0;
-
-            while ((bytesRead = stream.Read(byteBuffer, 0, byteBuffer.Length)) != 0)
-                reqStream.Write(byteBuffer, 0, bytesRead);
+                while ((bytesRead = stream.Read(byteBuffer, 0, byteBuffer.Length)) != 0)
+                    reqStream.Write(byteBuffer, 0, bytesRead);
+            }
+            finally
+            {
+                reqStream.Close();
+            }
 
             KHttpResponse httpResponse = handleResponse(httpWebRequest);
 
@@ -371,8 +383,6 @@ namespace com.zalsalio.kabala.commons
         public static KHttpResponse doGet(string url, Dictionary<string, object> reqParams, Dictionary<string, string> reqHeaders,
                                                         int connectTimeout, int readTimeout)
         {
-            HttpWebRequest httpWebRequest = getHttpRequest(url, "get", "text/html;charset=utf-8",
-                                                            reqHeaders, connectTimeout, readTimeout);
             if (reqParams != null && reqParams.Count > 0)
             {
                 var reqParamkeys = reqParams.Keys;
@@ -382,13 +392,14 @@ namespace com.zalsalio.kabala.commons
                 {
                     if (str.Length > 0)
                         str.Append("&");
-                    str.Append(key).Append("=").Append(reqParams[key]);
+                    str.Append(key).Append("=").Append(Uri.EscapeDataString(Convert.ToString(reqParams[key])));
                 }
 
-                byte[] bodyBytes = Encoding.UTF8.GetBytes(str.ToString());
-
-                sendRequestBody(httpWebRequest, bodyBytes);
+                // A GET carries no body: the parameters go in the query string.
+                url += (url.IndexOf("?") < 0 ? "?" : "&") + str.ToString();
             }
+            HttpWebRequest httpWebRequest = getHttpRequest(url, "get", "text/html;charset=utf-8",
+                                                            reqHeaders, connectTimeout, readTimeout);
 
             KHttpResponse httpResponse = handleResponse(httpWebRequest);
 
@@ -417,7 +428,7 @@ namespace com.zalsalio.kabala.commons
                 {
                     if (str.Length > 0)
                         str.Append("&");
-                    str.Append(key).Append("=").Append(reqParams[key]);
+                    str.Append(key).Append("=").Append(Uri.EscapeDataString(Convert.ToString(reqParams[key])));
                 }
 
                 byte[] bodyBytes = Encoding.UTF8.GetBytes(str.ToString());
@@ -536,6 +547,9 @@ namespace com.zalsalio.kabala.commons
             }
             catch (WebException webException)
             {
+                // No response at all (a timeout, a refused connection) reaches the caller as is.
+                if (webException.Response == null)
+                    throw;
                 httpWebResponse = (HttpWebResponse)webException.Response;
             }
 

@@ -66,9 +66,8 @@ namespace com.zalsalio.kabala.commons
                     conn = getConnection(dbname);
 
                     cmd = new SQLiteCommand(sql, conn);
-                    // Returns the row count ExecuteNonQuery reports for the statement; errors are
-                    // logged and give 0.
-                    return cmd.ExecuteNonQuery();
+                    // Returns the count the query selects; errors are logged and give 0.
+                    return Convert.ToInt32(cmd.ExecuteScalar());
                 }
                 catch (Exception e)
                 {

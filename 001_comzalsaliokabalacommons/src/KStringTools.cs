@@ -91,11 +91,13 @@ namespace com.zalsalio.kabala.commons
         public static String ToMD5(String str)
         {
 
-            MD5 md5 = new MD5CryptoServiceProvider();
-            // Hashes the bytes in the system default ANSI encoding, so the result depends on the
-            // machine's code page; output is 32 uppercase hex characters.
-            String encryptMd5 = BitConverter.ToString(md5.ComputeHash(System.Text.Encoding.Default.GetBytes(str)));
-            return encryptMd5.Replace("-", "");
+            using (MD5 md5 = new MD5CryptoServiceProvider())
+            {
+                // Hashes the bytes in the system default ANSI encoding, so the result depends on the
+                // machine's code page; output is 32 uppercase hex characters.
+                String encryptMd5 = BitConverter.ToString(md5.ComputeHash(System.Text.Encoding.Default.GetBytes(str)));
+                return encryptMd5.Replace("-", "");
+            }
         }
 
 
