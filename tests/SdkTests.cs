@@ -69,6 +69,7 @@ namespace kabala.tests
                 string body = new StreamReader(c.Request.InputStream).ReadToEnd();
                 asked.Add(path + " " + body);
                 string answer = path == "/klogin" && body.Contains("userid=redirected") ? "{\"code\":0,\"data\":{\"redirect\":\"/auth/x\"}}"
+                    : path == "/klogin" && body.Contains("userid=refused") ? "{\"code\":1,\"errtip\":\"no\"}"
                     : path == "/klogin" ? "" : "{\"code\":0,\"data\":\"" + path + "\"}";
                 byte[] bytes = Encoding.UTF8.GetBytes(answer);
                 c.Response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -79,6 +80,8 @@ namespace kabala.tests
                 Assert.Equal("/auth/x", ResponseJSON.toDataString(DriverManage.login(baseUrl, "redirected", "p", null)));
                 Assert.Equal("/klogin userid=u&password=p%20w&mac=", asked[0]);
                 Assert.StartsWith("/auth/x userid=redirected", asked[3]);
+                // An answer without data falls back as well.
+                Assert.Equal("/web/open/loginpasswd", ResponseJSON.toDataString(DriverManage.login(baseUrl, "refused", "p", null)));
             }
         }
 
@@ -195,8 +198,9 @@ namespace kabala.tests
             new KabalaDownload().download(resumed, url, content.Length, null);
             Assert.Equal(content, File.ReadAllBytes(resumed));
 
-            // A wrong size is reported after the file is in place.
+            // A wrong size is reported, and the file is not put in place.
             Assert.Throws<Exception>(() => new KabalaDownload().download(local + "3", url, content.Length + 1, null));
+            Assert.False(File.Exists(local + "3"));
         }
 
         /// <summary>Job 12: KabalaUploader sends the parts by PUT and by form; a held content is instant.</summary>
@@ -286,6 +290,9 @@ namespace kabala.tests
             Assert.Equal("10.00 bytes", (string)shown["showsize"]);
             Assert.Equal("1", (string)shown["showstatus"]);
             Assert.Equal(KFileTools.getMD5(local), (string)JObject.Parse((string)JArray.Parse((string)shown["versions"])[0])["datahash"]);
+            // A folder has no versions, nor has a node made of a path and a name.
+            Assert.Equal("[]", (string)JObject.Parse(new KSpacenode(SpaceManage.getnode("@docs/sub"), null).toString())["versions"]);
+            Assert.Equal("[]", (string)JObject.Parse(new KSpacenode("@docs/x", "x").toString())["versions"]);
         }
     }
 }

@@ -30,9 +30,8 @@ namespace kabala.sdk
                 return com.zalsalio.kabala.KabalaDriver.loginbyurl(serverBase + "/web/open/loginpasswd", userid, passwd, macs);
             }
 
-            // Assumes a "data" key exists once the outer map parsed; a response without it throws
-            // here rather than falling back.
-            Dictionary<string, object> dataMap = ResponseJSON.Json2Map(resultMap["data"].ToString());
+            // A response without a "data" object, such as an error reply, falls back too.
+            Dictionary<string, object> dataMap = resultMap.ContainsKey("data") ? ResponseJSON.Json2Map(Convert.ToString(resultMap["data"])) : null;
             if (dataMap == null)
             {
                 return com.zalsalio.kabala.KabalaDriver.loginbyurl(serverBase + "/web/open/loginpasswd", userid, passwd, macs);

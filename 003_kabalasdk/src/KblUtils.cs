@@ -18,20 +18,20 @@ namespace kabala.sdk
         /// <returns></returns>
         public static string findSpaceroot(string space)
         {
-            // Returns the first space whose root prefixes the path, in list order, not the longest
-            // match.
+            // Returns the longest space root that prefixes the path, the nearest one.
             List<com.zalsalio.kabala.Space> spaces = SpaceManage.findincludappspaces();
+            string spaceroot = "";
             for (int i = 0; i < spaces.Count; i++)
             {
                 // Plain prefix test: a root "/a" also matches "/ab/x".
-                if (space.StartsWith(spaces[i].spaceroot))
+                if (space.StartsWith(spaces[i].spaceroot) && spaces[i].spaceroot.Length > spaceroot.Length)
                 {
-                    return spaces[i].spaceroot;
+                    spaceroot = spaces[i].spaceroot;
                 }
 
             }
             // An empty string means no space root matched.
-            return "";
+            return spaceroot;
         }
 
         public static string formatShowTime(String timeval)

@@ -80,9 +80,8 @@ namespace kabala.sdk
         /// <returns></returns>
         public static String toDataString(String json)
         {
-            // Json2Map may return null for empty input, which makes the ContainsKey call below
-            // throw.
-            Dictionary<String, Object> map = Json2Map(json);
+            // An empty answer has no code, so it fails like any answer without one.
+            Dictionary<String, Object> map = Json2Map(json) ?? new Dictionary<String, Object>();
             String data = "";
             if (map.ContainsKey("data"))
             {
@@ -124,7 +123,7 @@ namespace kabala.sdk
         /// <returns></returns>
         public static T toData<T>(String json)
         {
-            Dictionary<String, Object> map = Json2Map(json);
+            Dictionary<String, Object> map = Json2Map(json) ?? new Dictionary<String, Object>();
             String data = "";
             if (map.ContainsKey("data"))
             {

@@ -52,8 +52,8 @@ namespace kabala.sdk.bean
         public string localpath { get; set; }
 
         /// <summary>
-        /// Sets only the path and the display name; every other field stays null, including
-        /// versions, which toString() needs.
+        /// Sets only the path and the display name; every other field stays null, and toString()
+        /// gives no versions.
         /// </summary>
         public KSpacenode(string path, string showname)
         {
@@ -63,12 +63,11 @@ namespace kabala.sdk.bean
 
         public KSpacenode(Node node, string localpath)
         {
-            // A null node leaves every property null; toString() would then throw on
-            // versions.Count.
+            // A null node leaves every property null; toString() then gives no versions.
             if (node == null)
                 return;
             this.path = node.path;
-            this.showname = node.showpath;
+            this.showname = node.getShowName();
             this.isfile = node.isfile.ToString();
             this.showtype = KStringTools.PathExt(KStringTools.PathName(this.path));
             this.showctime = KTimeTools.formatDateTime(KTimeTools.javaLongTime2DateTime(node.ctime));
@@ -82,9 +81,10 @@ namespace kabala.sdk.bean
             meta = node.meta;
             this.localpath = localpath;
             this.versions = node.versions;
-            // Reads versions[0] without checking, so a node with a null or empty version list
-            // throws here, unlike Node.datasize, which falls back to -1.
-            this.showversion = versions[0].version.ToString();
+            // A node with no versions, such as a folder, has no showversion, as Node.datasize
+            // falls back to -1.
+            if (versions != null && versions.Count > 0)
+                this.showversion = versions[0].version.ToString();
             // showstatus is "1" only when localpath names an existing file, and "0" for a folder
             // or a missing path.
             if (KFileTools.isFile(localpath))
@@ -115,8 +115,8 @@ namespace kabala.sdk.bean
             dic.Add("meta", meta);
             // Each version is serialized to its own JSON text first, and the array of texts is
             // then nested under "versions".
-            string[] ss = new string[versions.Count];
-            for (int i = 0; i < versions.Count; i++)
+            string[] ss = new string[versions == null ? 0 : versions.Count];
+            for (int i = 0; i < ss.Length; i++)
                 ss[i] = versions[i].toString();
             dic.Add("versions", KJsonTools.Array2Json(ss));
             return KJsonTools.Map2Json(dic);

@@ -51,6 +51,7 @@ namespace kabala.sdk.components
                 FolderBrowserDialog filedialog = new FolderBrowserDialog();
                 filedialog.ShowDialog(this);
                 selectpath = filedialog.SelectedPath;
+                filedialog.Dispose();
                 // Closing from Load ends the caller's ShowDialog as soon as the picker returns, so
                 // the empty host form never stays open.
                 this.Close();
@@ -62,6 +63,7 @@ namespace kabala.sdk.components
                 LocalBrowserDialog tfo = new LocalBrowserDialog(true);
                 tfo.ShowDialog(this);
                 selectpath = tfo.SelectPath();
+                tfo.Dispose();
                 this.Close();
             }
         }

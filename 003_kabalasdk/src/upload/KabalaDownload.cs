@@ -157,18 +157,18 @@ namespace kabala.sdk.upload
             {
                 // Every failure, including write errors, becomes this one message; the partial
                 // file stays for a later resume.
-                throw new Exception("无法连接到服务器!");
+                throw new Exception("无法连接到服务器!", e);
             }
 
+            // A size mismatch is reported before the rename, so a wrong-sized file never takes
+            // localpath.
+            if (KFileTools.getFileSize(localpath + ".kabala") != datasize)
+            {
+                throw new Exception("文件下载异常! 实际为=" + KFileTools.getFileSize(localpath + ".kabala") + " 理应为=" + datasize);
+            }
             // The rename takes only the file name, so the .kabala file becomes the final file in
             // the same folder.
             KFileTools.renameFile(localpath + ".kabala", file);
-            // A size mismatch is reported only after the rename, so a wrong-sized file stays at
-            // localpath and later calls return DOWNLOAD_EXIST.
-            if (KFileTools.getFileSize(localpath) != datasize)
-            {
-                throw new Exception("文件下载异常! 实际为=" + KFileTools.getFileSize(localpath) + " 理应为=" + datasize);
-            }
             return DOWNLOAD_DEFAULT;
         }
     }
