@@ -725,9 +725,9 @@ namespace com.zalsalio.kabala.commons
                 List<string[]> listFile = new List<string[]>();
 
                 string[] strs = System.IO.Directory.GetDirectories(path);
-                foreach (string moveDir in strs)
+                foreach (string subdirpath in strs)
                 {
-                    var sub = new System.IO.DirectoryInfo(moveDir);
+                    var sub = new System.IO.DirectoryInfo(subdirpath);
                     string[] s = new string[2];
                     s[0]=sub.Name;
                     s[1]="true";

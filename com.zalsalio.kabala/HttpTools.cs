@@ -25,7 +25,7 @@ namespace com.zalsalio.kabala
 			if(isSecret){
                 // The headers carry the current time, so they are built right before the request
                 // is sent. Unsigned calls send no x-date or x-authorization.
-                signHead = KabalaSign.getSectetHead("GET", url, payload);
+                signHead = KabalaSign.getSecretHead("GET", url, payload);
 			}
 			//由于OSS中GET请求的签字不签URL参数只签ObjectKey和指定的URL参数，且SDK中的请求会针对Get携带所有URL中的参数形成完成URL进行请求，所以只对文档服务器使用doget签名方式
 			KHttpResponse response = KHttpClient.doGet(url, payload, signHead);
@@ -59,7 +59,7 @@ namespace com.zalsalio.kabala
             Dictionary<string, string> signHead = null;
             if (isSecret)
             {
-                signHead = KabalaSign.getSectetHead("GET", url, payload);
+                signHead = KabalaSign.getSecretHead("GET", url, payload);
             }
 
             KHttpResponse response = KHttpClient.doGet(url, payload, signHead, connectionTimeout, readTimeout);
@@ -93,7 +93,7 @@ namespace com.zalsalio.kabala
             Dictionary<string, string> signHead = null;
             if (isSecret)
             {
-                signHead = KabalaSign.getSectetHead("POST", url, payload);
+                signHead = KabalaSign.getSecretHead("POST", url, payload);
             }
 
             // The status code is not checked: the body is returned for every status. The same
@@ -115,7 +115,7 @@ namespace com.zalsalio.kabala
             Dictionary<string, string> signHead = null;
             if (isSecret)
             {
-                signHead = KabalaSign.getSectetHead("POST", url, payload);
+                signHead = KabalaSign.getSecretHead("POST", url, payload);
             }
 
             KHttpResponse response = KHttpClient.doPost(url, payload, signHead, connectionTimeout, readTimeout);
@@ -133,7 +133,7 @@ namespace com.zalsalio.kabala
             Dictionary<string, string> signHead = null;
             if (isSecret)
             {
-                signHead = KabalaSign.getSectetHead("DELETE", url, payload);
+                signHead = KabalaSign.getSecretHead("DELETE", url, payload);
             }
 
             KHttpResponse response = KHttpClient.doDelete(url, payload, signHead);

@@ -41,7 +41,7 @@ namespace com.zalsalio.kabala
             string format = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n"
                 + "Content-Type: application/octet-stream\r\n" // 根据服务器端接收的类型设定
                 + "\r\n";
-            byte[] fileHaders = Encoding.UTF8.GetBytes(string.Format(format, "file", "file"));
+            byte[] fileHeaders = Encoding.UTF8.GetBytes(string.Format(format, "file", "file"));
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.ContentType = "multipart/form-data; " + "boundary=" + boundary;
@@ -59,7 +59,7 @@ namespace com.zalsalio.kabala
             Stream requestStream = request.GetRequestStream();// 发送请求体, 至此已经与服务器建立连接
             try {
                 requestStream.Write(beginBoundary, 0, beginBoundary.Length);// 写入文件之间的分隔符
-                requestStream.Write(fileHaders, 0, fileHaders.Length);// 写入文件头
+                requestStream.Write(fileHeaders, 0, fileHeaders.Length);// 写入文件头
                 byte[] bytes = new byte[1024 * 4];
                 using (stream) {
                     int size = -1;

@@ -125,12 +125,12 @@ namespace com.zalsalio.kabala
 				return null;
 			}
 
-			List<App> ass = accessdata.apps;
-			for (int i = 0; i < ass.Count; i++)
+			List<App> apps = accessdata.apps;
+			for (int i = 0; i < apps.Count; i++)
 			{
-				if (ass[i].appid == appid)
+				if (apps[i].appid == appid)
 				{
-					return ass[i];
+					return apps[i];
 				}
 			}
 			return null;
@@ -205,11 +205,11 @@ namespace com.zalsalio.kabala
 			{
 				return "";
 			}
-			App ass = findapp(sd.appid);
+			App app = findapp(sd.appid);
 			String appname = sd.spacename;
-			if (ass != null)
+			if (app != null)
 			{
-				appname = ass.appname;
+				appname = app.appname;
 			}
 			// Replace rewrites every occurrence of spaceroot, not only the prefix. When the app is
 			// not found, spacename is used instead; for example, spaceroot "@s1" and name "docs"
@@ -231,12 +231,12 @@ namespace com.zalsalio.kabala
 				return null;
 			}
 
-			App sd = spacepath2app(spacepath);
-			if (sd == null)
+			App app = spacepath2app(spacepath);
+			if (app == null)
 			{
 				return "";
 			}
-			return sd.appname;
+			return app.appname;
 		}
 
 		/// <summary>
@@ -295,27 +295,27 @@ namespace com.zalsalio.kabala
 		/// <returns></returns>
 		public static String getuserapi()
 		{
-			String dfaccessurl = "/kabala";
+			String defaultuserapi = "/kabala";
 
-			String tacu = null;
+			String userapiurl = null;
 			object userapi = null;
 			// ext["userapi"] overrides the default "/kabala"; a missing, null or empty entry falls
 			// back to it. Absolute and relative values follow the same rule as spacepath2apiurl.
 			if (accessdata.ext != null && accessdata.ext.TryGetValue("userapi", out userapi) && userapi != null)
 			{
-				tacu = userapi.ToString();
+				userapiurl = userapi.ToString();
 			}
-			if (tacu == null || tacu.Length == 0)
+			if (userapiurl == null || userapiurl.Length == 0)
 			{
-				tacu = dfaccessurl;
+				userapiurl = defaultuserapi;
 			}
 
-			if (tacu.StartsWith("http://") || tacu.StartsWith("https://"))
+			if (userapiurl.StartsWith("http://") || userapiurl.StartsWith("https://"))
 			{
-				return tacu;
+				return userapiurl;
 			}
 
-			return baseServer + tacu;
+			return baseServer + userapiurl;
 		}
 
 	}

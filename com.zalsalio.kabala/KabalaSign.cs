@@ -22,7 +22,7 @@ namespace com.zalsalio.kabala
         /// <param name="url"></param>
         /// <param name="payload"></param>
         /// <returns></returns>
-		internal static Dictionary<string, string> getSectetHead(string method, string url, Dictionary<string, object> payload) {
+		internal static Dictionary<string, string> getSecretHead(string method, string url, Dictionary<string, object> payload) {
 
 			// Requires accessdata.accesskey to be set. A non-empty accessdomain takes precedence
 			// over accesskeydomain as the domain part of the header.
@@ -77,10 +77,10 @@ namespace com.zalsalio.kabala
 			string str2sig = verb.ToUpper() + "\n" + canonicalizedResource + "\n" + date;
 			HMACSHA1 myHMACSHA1 = new HMACSHA1(Encoding.UTF8.GetBytes(accesskeysecret));
 			byte[] byteArray = Encoding.UTF8.GetBytes(str2sig);
-			byte[] fileBytes = myHMACSHA1.ComputeHash(byteArray);
+			byte[] hashBytes = myHMACSHA1.ComputeHash(byteArray);
 			// HMAC-SHA1 gives 20 bytes, so the Base64 signature is always 28 characters.
-			string response = Convert.ToBase64String(fileBytes);
-			return response;
+			string signature = Convert.ToBase64String(hashBytes);
+			return signature;
 		}
 
 		/// <summary>
@@ -97,9 +97,9 @@ namespace com.zalsalio.kabala
 			string str2sig = httpMethod.ToUpper() + "\n" + date + "\n" + canonicalizedResource;
 			HMACSHA1 myHMACSHA1 = new HMACSHA1(Encoding.UTF8.GetBytes(accesskeysecret));
 			byte[] byteArray = Encoding.UTF8.GetBytes(str2sig);
-			byte[] fileBytes = myHMACSHA1.ComputeHash(byteArray);
-			string response = Convert.ToBase64String(fileBytes);
-			return response;
+			byte[] hashBytes = myHMACSHA1.ComputeHash(byteArray);
+			string signature = Convert.ToBase64String(hashBytes);
+			return signature;
 
 		}
 

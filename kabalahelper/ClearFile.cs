@@ -93,7 +93,7 @@ namespace kabalahelper
                         {
                             // A failed delete is handed to its own retry thread, so this loop
                             // never blocks on a locked file.
-                            deleteFileBackgroud(file);
+                            deleteFileBackground(file);
                             KLogs.error(re);
                         }
                     }
@@ -127,7 +127,7 @@ namespace kabalahelper
                 }
             }
         }
-        public static void deleteFileBackgroud(string path)
+        public static void deleteFileBackground(string path)
         {
             Thread thread = new Thread(new ParameterizedThreadStart(deleteFile));
             thread.SetApartmentState(ApartmentState.STA); //multi thread need 

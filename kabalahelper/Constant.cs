@@ -32,7 +32,7 @@ namespace kabalahelper
         /// <summary>
         /// 是否正在释放文件
         /// </summary>
-        public static bool isRelased = false;
+        public static bool isReleased = false;
         /// <summary>
         /// 任务错误列表
         /// </summary>

@@ -401,7 +401,7 @@ namespace kabalahelper
                 {
                     KLogs.info("文件下载异常，请重新下载！" + downloadurl + " size=" + size + " filesize=" + cachesize.ToString());
 
-                    Util.relaseModify(Constant.SpacePath, Constant.modifyToken);
+                    Util.releaseModify(Constant.SpacePath, Constant.modifyToken);
 
                     KDialogTools.message("文件下载异常，请重新下载！" + downloadurl);
 
@@ -453,11 +453,11 @@ namespace kabalahelper
                     {
                         Util.doUpload(Constant.ModifyFilename);
 
-                        if (!Constant.isRelased)
+                        if (!Constant.isReleased)
                         {
-                            Util.relaseModify(Constant.SpacePath, Constant.modifyToken);
+                            Util.releaseModify(Constant.SpacePath, Constant.modifyToken);
 
-                            Constant.isRelased = true;
+                            Constant.isReleased = true;
                         }                        
                     }
                     catch (Exception e)
@@ -513,11 +513,11 @@ namespace kabalahelper
                                     {
                                         time = 0;
 
-                                        if (!Constant.isRelased)
+                                        if (!Constant.isReleased)
                                         {
-                                            Util.relaseModify(Constant.SpacePath, Constant.modifyToken);
+                                            Util.releaseModify(Constant.SpacePath, Constant.modifyToken);
 
-                                            Constant.isRelased = true;
+                                            Constant.isReleased = true;
                                         }
                                     }
                                 }
@@ -539,11 +539,11 @@ namespace kabalahelper
                 }
             }
 
-            if (!Constant.isRelased)
+            if (!Constant.isReleased)
             {
-                Util.relaseModify(Constant.SpacePath, Constant.modifyToken);
+                Util.releaseModify(Constant.SpacePath, Constant.modifyToken);
 
-                Constant.isRelased = true;
+                Constant.isReleased = true;
             }
 
             Thread.Sleep(10 * Constant.SLEEP_TIME_SECOND);
@@ -581,7 +581,7 @@ namespace kabalahelper
 
                         Tray.ShowSuccessInfo(Util.CompanyName+"在线修改", "本次修改已结束,文件(" + filename + ")已递交");
 
-                        Constant.isRelased = true;
+                        Constant.isReleased = true;
 
                         ClearFile.execute();
 
@@ -622,11 +622,11 @@ namespace kabalahelper
 
                 try
                 {
-                    if (!Constant.isRelased)
+                    if (!Constant.isReleased)
                     {
-                        Util.relaseModify(Constant.SpacePath, Constant.modifyToken);
+                        Util.releaseModify(Constant.SpacePath, Constant.modifyToken);
 
-                        Constant.isRelased = true;
+                        Constant.isReleased = true;
                     }
                 }
                 catch (Exception e)
@@ -647,11 +647,11 @@ namespace kabalahelper
                 doUpload(message);
             }
 
-            if (!Constant.isRelased)
+            if (!Constant.isReleased)
             {
-                Util.relaseModify(Constant.SpacePath, Constant.modifyToken);
+                Util.releaseModify(Constant.SpacePath, Constant.modifyToken);
 
-                Constant.isRelased = true;
+                Constant.isReleased = true;
             }
         }
 
@@ -693,11 +693,11 @@ namespace kabalahelper
                 doUpload("是否重新上传文件(" + KFileTools.getName(Constant.ModifyFilename) + ")");
             }
 
-            if (!Constant.isRelased)
+            if (!Constant.isReleased)
             {
-                Util.relaseModify(Constant.SpacePath, Constant.modifyToken);
+                Util.releaseModify(Constant.SpacePath, Constant.modifyToken);
 
-                Constant.isRelased = true;
+                Constant.isReleased = true;
             }
 
             KLogs.info("OnProcess", "结束进程");

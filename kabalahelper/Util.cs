@@ -22,11 +22,11 @@ namespace kabalahelper
             string configPath = KCommonTools.getExeParentPath() + "/config/config.xml";
             if (KFileTools.isFile(configPath))
             {
-                string animationDir = KXmlTools.getElement(configPath, "/kabala/companyname");
+                string value = KXmlTools.getElement(configPath, "/kabala/companyname");
                 // An empty element keeps the built-in name instead of clearing it.
-                if (animationDir != null && animationDir.Length > 0)
+                if (value != null && value.Length > 0)
                 {
-                    CompanyName = animationDir;
+                    CompanyName = value;
                 }
             }
         }
@@ -35,12 +35,12 @@ namespace kabalahelper
             string configPath = KCommonTools.getExeParentPath() + "/config/config.xml";
             if (KFileTools.isFile(configPath))
             {
-                string animationDir = KXmlTools.getElement(configPath, "/kabala/autoUpload");
-                if (animationDir != null && animationDir.Length > 0)
+                string value = KXmlTools.getElement(configPath, "/kabala/autoUpload");
+                if (value != null && value.Length > 0)
                 {
                     // Only the exact lowercase text "false" turns auto upload off. Any other
                     // value, or no config file at all, leaves it on.
-                    if (animationDir.Equals("false"))
+                    if (value.Equals("false"))
                     {
                         return false;
                     }
@@ -54,10 +54,10 @@ namespace kabalahelper
             string configPath = KCommonTools.getExeParentPath() + "/config/config.xml";
             if (KFileTools.isFile(configPath))
             {
-                string animationDir = KXmlTools.getElement(configPath, "/kabala/maxclearday");
-                if (animationDir != null && animationDir.Length > 0)
+                string value = KXmlTools.getElement(configPath, "/kabala/maxclearday");
+                if (value != null && value.Length > 0)
                 {
-                    maxday = KStringTools.toInt(animationDir);
+                    maxday = KStringTools.toInt(value);
                 }
             }
             // Negative values are clamped to 0. A missing or empty setting keeps the default of 7
@@ -288,15 +288,15 @@ namespace kabalahelper
                 try
                 {
                     // The release call is sent only once per edit session. The flag is set only
-                    // after relaseModify returns, so if the release throws, it is tried again on
+                    // after releaseModify returns, so if the release throws, it is tried again on
                     // the next upload.
-                    if (!Constant.isRelased)
+                    if (!Constant.isReleased)
                     {
                         KLogs.info("修改解锁", filepath);
-                        relaseModify(Constant.SpacePath, Constant.modifyToken);
+                        releaseModify(Constant.SpacePath, Constant.modifyToken);
                         KLogs.info("修改解锁结束", filepath);
                         // 修改解锁
-                        Constant.isRelased = true;
+                        Constant.isReleased = true;
                     }
                     // 创建上传信息文件
                     createInfoFile(KFileTools.getParentPath(filepath), Constant.SpacePath, md5);
@@ -344,11 +344,11 @@ namespace kabalahelper
                 Constant.Md5 = datahash;
                 try
                 {
-                    if (!Constant.isRelased)
+                    if (!Constant.isReleased)
                     {
-                        // Unlike doUpload(string), isRelased is left false here, so the release
+                        // Unlike doUpload(string), isReleased is left false here, so the release
                         // request is sent again after every successful upload.
-                        relaseModify(Constant.SpacePath, Constant.modifyToken);
+                        releaseModify(Constant.SpacePath, Constant.modifyToken);
                         KLogs.info("修改解锁结束", filepath);
                     }
                     // 创建上传信息文件
@@ -450,7 +450,7 @@ namespace kabalahelper
         }
 
         // 通知后台修改解锁
-        public static void relaseModify(string filepath, string token)
+        public static void releaseModify(string filepath, string token)
         {
             Dictionary<string, object> maps = new Dictionary<string, object>();
             maps.Add("op", "relaseModify");

@@ -226,7 +226,7 @@ namespace kabala.tests
             File.WriteAllText(file, "hello docs");
             Constant.SpacePath = "@docs/readme.txt";
             Constant.Md5 = KFileTools.getMD5(file);
-            Constant.isRelased = true;
+            Constant.isReleased = true;
             Assert.False(Util.checkUpload(file));
             Assert.Single(SpaceManage.getnode("@docs/readme.txt").versions);
 

@@ -60,10 +60,10 @@ namespace kabala.sdk.components
             {
                 // The outer instance only hosts: it shows a second instance that opens the picker,
                 // and copies its path once that returns.
-                LocalBrowserDialog tfo = new LocalBrowserDialog(true);
-                tfo.ShowDialog(this);
-                selectpath = tfo.SelectPath();
-                tfo.Dispose();
+                LocalBrowserDialog dialog = new LocalBrowserDialog(true);
+                dialog.ShowDialog(this);
+                selectpath = dialog.SelectPath();
+                dialog.Dispose();
                 this.Close();
             }
         }
@@ -132,7 +132,7 @@ namespace kabala.sdk.components
             this.Hide();//使窗体隐藏
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void TopForm_Load(object sender, EventArgs e)
         {
             // Blocks until shellForm closes. Owning it with this top-most host keeps it above
             // other windows. shellForm must not be null or already visible.
@@ -162,7 +162,7 @@ namespace kabala.sdk.components
             this.Icon = ((Icon)(resources.GetObject("$this.Icon")));
             this.Name = "FoldForm";
             this.Text = "Form1";
-            this.Load += new EventHandler(this.Form1_Load);
+            this.Load += new EventHandler(this.TopForm_Load);
             this.ResumeLayout(false);
         }
     }

@@ -13,7 +13,7 @@ namespace kabala.sdk.upload
         /// Static, so the 100 ms report throttle is shared by every instance and concurrent
         /// download.
         /// </summary>
-        static long tempTime = 0;
+        static long lastReportTime = 0;
 
         /**下载状态返回码, 有相同时期 */
         public static int DOWNLOAD_EXIST = 10; //文件已经存在
@@ -116,22 +116,22 @@ namespace kabala.sdk.upload
                     ProgressStreamReportDelegate myDelegate = delegate(object sender, ProgressStreamReportEventArgs args)
                     {
                         currentRead = currentRead + args.BytesMoved;
-                        long andTime = KTimeTools.getJavaLongTime();
+                        long nowTime = KTimeTools.getJavaLongTime();
                         // Reports at most about every 100 ms to keep UI updates cheap.
-                        if (andTime - tempTime > 100)
+                        if (nowTime - lastReportTime > 100)
                         {
-                            long tacktimems = andTime - startTime;
+                            long elapsedms = nowTime - startTime;
                             // Guards against division by zero when the first chunk arrives in the
                             // same millisecond.
-                            if (!(tacktimems > 0))
-                                tacktimems = 1;
+                            if (!(elapsedms > 0))
+                                elapsedms = 1;
                             // Bytes per second of this session only, e.g. 2,000,000 bytes in 4000
                             // ms gives 500,000 per second; resumed bytes are excluded.
-                            long speed = currentRead * 1000 / tacktimems;
+                            long speed = currentRead * 1000 / elapsedms;
                             // The reported position adds the resumed offset, so progress runs up
                             // to datasize.
                             onProgress(startTime, KStringTools.formatSize(speed) + "/s", start + currentRead, datasize);
-                            tempTime = andTime;
+                            lastReportTime = nowTime;
                         }
                     };
                     pStream.BytesRead += myDelegate;

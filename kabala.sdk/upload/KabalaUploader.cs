@@ -77,10 +77,10 @@ namespace kabala.sdk.upload
                         {
                             pStream.BytesRead += delegate(object sender, ProgressStreamReportEventArgs args)
                             {
-                                long tacktimems = Math.Max(1, KTimeTools.getJavaLongTime() - startTime);
+                                long elapsedms = Math.Max(1, KTimeTools.getJavaLongTime() - startTime);
                                 long done = ((ProgressStream)sender).Position;
                                 progress(this, new ProgressUploadStreamReportEventArgs(startTime,
-                                    KStringTools.formatSize(done * 1000 / tacktimems) + "/s", done, filesize));
+                                    KStringTools.formatSize(done * 1000 / elapsedms) + "/s", done, filesize));
                             };
                         }
                         KHttpResponse resp = target.httpmultiforms != null && target.httpmultiforms.Count > 0
