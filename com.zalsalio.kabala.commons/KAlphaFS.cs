@@ -87,7 +87,6 @@ namespace com.zalsalio.kabala.commons
 
                 if (Alphaleonis.Win32.Filesystem.File.Exists(filepath))
                 {
-                    Alphaleonis.Win32.Filesystem.FileInfo fi = new Alphaleonis.Win32.Filesystem.FileInfo(filepath);
                     Alphaleonis.Win32.Filesystem.File.Delete(filepath);
 
                 }

@@ -61,7 +61,6 @@ namespace com.zalsalio.kabala.commons
 
         public static bool isHidden(string localPath)
         {
-            bool ret = false;
             if (isFile(localPath))
             {
                 FileInfo file = new FileInfo(localPath);
@@ -72,12 +71,11 @@ namespace com.zalsalio.kabala.commons
                 DirectoryInfo dir = new DirectoryInfo(localPath);
                 return (dir.Attributes & FileAttributes.Hidden) == FileAttributes.Hidden;
             }
-            return ret;
+            return false;
         }
 
         public static bool isSystem(string localPath)
         {
-            bool ret = false;
             if (isFile(localPath))
             {
                 FileInfo file = new FileInfo(localPath);
@@ -88,7 +86,7 @@ namespace com.zalsalio.kabala.commons
                 DirectoryInfo dir = new DirectoryInfo(localPath);
                 return (dir.Attributes & FileAttributes.System) == FileAttributes.System;
             }
-            return ret;
+            return false;
         }
 
         public static string getName(string path)
@@ -602,11 +600,9 @@ namespace com.zalsalio.kabala.commons
                 // holding it open makes the open fail.
                 fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
 
-                System.Security.Cryptography.HashAlgorithm md5;
-                md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
+                System.Security.Cryptography.HashAlgorithm md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
 
-                byte[] hash;
-                hash = md5.ComputeHash(fileStream);
+                byte[] hash = md5.ComputeHash(fileStream);
                 //将字节数组转换成十六进制的字符串形式  
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < hash.Length; i++)

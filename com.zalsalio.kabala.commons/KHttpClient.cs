@@ -282,9 +282,8 @@ namespace com.zalsalio.kabala.commons
         /// <returns></returns>
         public static KHttpResponse doDownload(string url, long offset)
         {
-            Dictionary<string, string> headers = null;
             HttpWebRequest httpWebRequest = getHttpRequest(url, "GET",
-                "", headers, 60000, 60000);
+                "", null, 60000, 60000);
 
             if (offset > 0)
                 httpWebRequest.AddRange(offset);
@@ -295,9 +294,8 @@ namespace com.zalsalio.kabala.commons
         }
         public static KHttpResponse doDownload(string url, long offset,int timeout)
         {
-            Dictionary<string, string> headers = null;
             HttpWebRequest httpWebRequest = getHttpRequest(url, "GET",
-                "", headers, timeout, timeout);
+                "", null, timeout, timeout);
 
             if (offset > 0)
                 httpWebRequest.AddRange(offset);
@@ -315,8 +313,7 @@ namespace com.zalsalio.kabala.commons
         /// <returns></returns>
         public static KHttpResponse doGet(string url)
         {
-            var reqParams = (Dictionary<string, object>)null;
-            return doGet(url, reqParams);
+            return doGet(url, null);
         }
 
         /// <summary>
@@ -328,9 +325,7 @@ namespace com.zalsalio.kabala.commons
         /// <returns></returns>
         public static KHttpResponse doGet(string url, Dictionary<string, object> reqParams)
         {
-            var reqHeaders = (Dictionary<string, string>)null;
-
-            return doGet(url, reqParams, reqHeaders);
+            return doGet(url, reqParams, null);
         }
 
         /// <summary>

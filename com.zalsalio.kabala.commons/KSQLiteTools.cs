@@ -60,7 +60,6 @@ namespace com.zalsalio.kabala.commons
             {
                 SQLiteConnection conn = null;
                 SQLiteCommand cmd = null;
-                SQLiteDataReader reader = null;
                 try
                 {
                     conn = getConnection(dbname);
@@ -76,10 +75,6 @@ namespace com.zalsalio.kabala.commons
                 }
                 finally
                 {
-                    if (reader != null)
-                    {
-                        reader.Close();
-                    }
                     if (conn != null)
                     {
                         conn.Close();

@@ -99,7 +99,6 @@ namespace com.zalsalio.kabala
             // The status code is not checked: the body is returned for every status. The same
             // applies to the other DoPost overload and to DoDelete.
             KHttpResponse response = KHttpClient.doPost(url, payload, signHead);
-			int statusCode = response.getStatusCode();// 得到HTTP的响应码
 
 			// 得到响应正文
 			string resp = response.getResponseString();

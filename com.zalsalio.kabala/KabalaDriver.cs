@@ -25,9 +25,7 @@ namespace com.zalsalio.kabala
 			// With no MACs, the mac field is an empty string rather than an empty JSON array.
 			if (macs != null && macs.Count() > 0)
 			{
-				String mstr = Newtonsoft.Json.JsonConvert.SerializeObject(macs);
-
-				macarray = mstr;
+				macarray = Newtonsoft.Json.JsonConvert.SerializeObject(macs);
 			}
 
 			Dictionary<String, object> dps = new Dictionary<string, object> { };
@@ -36,9 +34,8 @@ namespace com.zalsalio.kabala
 			dps.Add("password", Uri.EscapeDataString(passwd));
 			dps.Add("mac", Uri.EscapeDataString(macarray));
 
-			String tr = loginurl;
 			// This call is sent without signature headers.
-			return HttpTools.DoPost(tr, dps, false);
+			return HttpTools.DoPost(loginurl, dps, false);
 		}
 
 

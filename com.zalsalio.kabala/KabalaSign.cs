@@ -27,7 +27,6 @@ namespace com.zalsalio.kabala
 			// Requires accessdata.accesskey to be set. A non-empty accessdomain takes precedence
 			// over accesskeydomain as the domain part of the header.
 			string accesskeyID = KabalaBase.accessdata.accesskey.accesskeyid;
-			string accessSecret = KabalaBase.accessdata.accesskey.accesskeysecret;
 			string sdkAccessDomain = KabalaBase.accessdata.accesskey.accessdomain;
             if (sdkAccessDomain == null || sdkAccessDomain.Length == 0) {
                 sdkAccessDomain = KabalaBase.accessdata.accesskey.accesskeydomain;

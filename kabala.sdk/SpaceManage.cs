@@ -380,7 +380,7 @@ namespace kabala.sdk
         public static String test(String url)
         {
             // Posts with no form data; the meaning of the final true flag rests with HttpTools.
-            return com.zalsalio.kabala.HttpTools.DoPost(url, (Dictionary<String, Object>)null, true);
+            return com.zalsalio.kabala.HttpTools.DoPost(url, null, true);
         }
 
         /**

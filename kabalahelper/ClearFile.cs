@@ -71,7 +71,7 @@ namespace kabalahelper
             {
                 int day = Util.getMaxClearDay();
                 // Waits 30 seconds before any deletion starts.
-                Thread.Sleep(30000);
+                Thread.Sleep(30 * Constant.SLEEP_TIME_SECOND);
                 foreach (string file in files)
                 {
                     long filemtime = KFileTools.getModifyTime(file);
@@ -149,7 +149,7 @@ namespace kabalahelper
                     while (Util.isLocked(path))
                     {
                         KLogs.info("删除文件 等待文件关闭", path);
-                        Thread.Sleep(1000 * 10);
+                        Thread.Sleep(10 * Constant.SLEEP_TIME_SECOND);
                     }
                     KLogs.info("后台删除文件", path);
                     Util.setFileRead(path);

@@ -14,7 +14,7 @@ namespace kabalahelper
             if (args == null || args.Length == 0) return false;
             if (args[0].ToLower().Equals("registercloud"))
             {
-                return true; ;
+                return true;
             }
             return false;
         }
@@ -24,7 +24,7 @@ namespace kabalahelper
             // Needs an existing file whose name ends in ".kcloud", ignoring case.
             if (KFileTools.isFile(args[0]) && args[0].ToLower().EndsWith(".kcloud"))
             {
-                return true; ;
+                return true;
             }
             return false;
         }

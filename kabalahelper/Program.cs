@@ -71,7 +71,7 @@ namespace kabalahelper
 
                 Access access = ResponseJSON.toData<Access>(logindata);
 
-                Constant.helper = ResponseJSON.toData<KabalaHelper>(logindata) as KabalaHelper;
+                Constant.helper = ResponseJSON.toData<KabalaHelper>(logindata);
 
                 if (Constant.helper.callback != null && Constant.helper.callback.Length > 0)
                 {
@@ -82,11 +82,9 @@ namespace kabalahelper
 
                 KabalaConfig.setaccess(Constant.helper.ctrlsrv, access);
 
-                Dictionary<String, Object> paramMap = new Dictionary<string, object>();
-
                 String result = HttpTools.DoGet(Constant.helper.ctrlsrv + Constant.helper.tokensrv, null,true);
 
-                paramMap = KJsonTools.Json2Map(ResponseJSON.toDataString(result));
+                Dictionary<String, Object> paramMap = KJsonTools.Json2Map(ResponseJSON.toDataString(result));
 
                 String op = "";
 
@@ -191,7 +189,7 @@ namespace kabalahelper
 
                     String dirpath = paramMap["dirpath"].ToString();
 
-                    bool isfile = "true".Equals(paramMap["isfile"].ToString(), StringComparison.CurrentCultureIgnoreCase) ? true : false;
+                    bool isfile = "true".Equals(paramMap["isfile"].ToString(), StringComparison.CurrentCultureIgnoreCase);
 
                     Application.Run(new FoldForm());
 
@@ -207,7 +205,6 @@ namespace kabalahelper
                         fileDialog.Title = "请选择文件";                        
                         if (fileDialog.ShowDialog() == DialogResult.OK)
                         {
-                            String fileName = fileDialog.FileName;
                             filepaths = fileDialog.FileNames;                            
                         }
 

@@ -137,7 +137,7 @@ namespace kabalahelper
                     }
                 } else
                 {
-                    return true; ;// 重命名失败，文件被锁住了
+                    return true;// 重命名失败，文件被锁住了
                 }
             }
             catch (Exception e)
@@ -272,7 +272,6 @@ namespace kabalahelper
 
         public static void doUpload(string filepath)
         {
-            long filesize = KFileTools.getFileSize(filepath);
             string md5 = KFileTools.getMD5(filepath);
             // Constant.Md5 holds the hash of the last known server copy. If the hash is the same,
             // the file is unchanged and nothing is sent.
@@ -330,7 +329,6 @@ namespace kabalahelper
 
         public static bool checkUpload(string filepath)
         {
-            long filesize = KFileTools.getFileSize(filepath);
             string datahash = KFileTools.getMD5(filepath);
             if (datahash.Equals(Constant.Md5))
             {
