@@ -24,7 +24,7 @@ namespace kabala.tests
             c.Response.OutputStream.Write(bytes, 0, bytes.Length);
         }
 
-        /// <summary>Job 19: every KHttpClient call reaches the server and returns its answer.</summary>
+        /// <summary>Every KHttpClient call reaches the server and returns its answer.</summary>
         [Fact]
         public void HttpClientCallsReachTheServer()
         {
@@ -79,7 +79,7 @@ namespace kabala.tests
             Assert.Throws<WebException>(() => KHttpClient.doGet("http://127.0.0.1:" + Loopback.FreePort() + "/"));
         }
 
-        /// <summary>Job 20: KSQLiteTools on a temporary database under Mono.</summary>
+        /// <summary>KSQLiteTools on a temporary database under Mono.</summary>
         [Fact]
         public void SQLiteCreatesInsertsAndReadsBack()
         {
@@ -107,7 +107,7 @@ namespace kabala.tests
             Assert.False(KSQLiteTools.existTable(db, "person"));
         }
 
-        /// <summary>Job 18: named caches keep their entries until cleared; unknown ones refuse.</summary>
+        /// <summary>Named caches keep their entries until cleared; unknown ones refuse.</summary>
         [Fact]
         public void CacheKeepsNamedLibraries()
         {
@@ -129,7 +129,7 @@ namespace kabala.tests
             Assert.False(KCacheTools.containsCache("expired-k"));
         }
 
-        /// <summary>Job 17: files and folders through KFileTools, with the string and time rules.</summary>
+        /// <summary>Files and folders through KFileTools, with the string and time rules.</summary>
         [Fact]
         public void FileToolsWorkOnDisk()
         {

@@ -8,7 +8,7 @@ using Xunit;
 namespace kabala.tests
 {
     /// <summary>
-    /// Job 16: the SDK's pickers against the stand-in, driven from code as a person would: open
+    /// The SDK's pickers against the stand-in, driven from code as a person would: open
     /// folders, pick nodes, press a button.
     /// </summary>
     public class DialogTests : IDisposable

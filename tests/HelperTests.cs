@@ -75,7 +75,7 @@ namespace kabala.tests
             if (!helper.HasExited) helper.Kill();
         }
 
-        /// <summary>Job 1: open previews a read-only copy under datas/preview/md5 and hands it to the opener.</summary>
+        /// <summary>The open op previews a read-only copy under datas/preview/md5 and hands it to the opener.</summary>
         [Fact]
         public void OpenPreviewsFile()
         {
@@ -111,7 +111,7 @@ namespace kabala.tests
             }
         }
 
-        /// <summary>Job 2: modify downloads, an edit reaches the server as a new version, the lock is released.</summary>
+        /// <summary>The modify op downloads, an edit reaches the server as a new version, the lock is released.</summary>
         [Fact]
         public void ModifyUploadsEdit()
         {
@@ -136,7 +136,7 @@ namespace kabala.tests
             }
         }
 
-        /// <summary>Job 5: diff hands both versions' URLs and sizes to kabaladiff.exe.</summary>
+        /// <summary>The diff op hands both versions' URLs and sizes to kabaladiff.exe.</summary>
         [Fact]
         public void DiffStartsCompareTool()
         {
@@ -161,7 +161,7 @@ namespace kabala.tests
             }
         }
 
-        /// <summary>Job 6: registercloud registers .kcloud; a .kcloud file runs the link it holds.</summary>
+        /// <summary>The registercloud argument registers .kcloud; a .kcloud file runs the link it holds.</summary>
         [Fact]
         public void KCloudFileRunsItsLink()
         {
@@ -184,7 +184,7 @@ namespace kabala.tests
             }
         }
 
-        /// <summary>Job 3: the download window puts the paths under the picked folder, keeping the layout below folder.</summary>
+        /// <summary>The download window puts the paths under the picked folder, keeping the layout below folder.</summary>
         [Fact]
         public void DownloadWindowFetchesPaths()
         {
@@ -200,7 +200,7 @@ namespace kabala.tests
             Assert.Equal("@docs/none", Constant.errorInfo.Single()[0]);
         }
 
-        /// <summary>Job 4: the upload window sends a folder with its tree, or the chosen files, under dirpath.</summary>
+        /// <summary>The upload window sends a folder with its tree, or the chosen files, under dirpath.</summary>
         [Fact]
         public void UploadWindowSendsFiles()
         {
@@ -249,7 +249,7 @@ namespace kabala.tests
             Assert.Equal("http://h/p", Util.getParameter("http://h/p?id=5", ""));
         }
 
-        /// <summary>Job 7: files past maxclearday days are deleted, then the empty folders that hold nothing.</summary>
+        /// <summary>Files past maxclearday days are deleted, then the empty folders that hold nothing.</summary>
         [Fact]
         public void ClearFileRemovesOldFilesAndEmptyFolders()
         {

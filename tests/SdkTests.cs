@@ -41,7 +41,7 @@ namespace kabala.tests
             return file;
         }
 
-        /// <summary>Job 8: login gives an Access that the signed calls accept.</summary>
+        /// <summary>Login gives an Access that the signed calls accept.</summary>
         [Fact]
         public void LoginSetsAccess()
         {
@@ -125,7 +125,7 @@ namespace kabala.tests
             Assert.Null(ResponseJSON.toData<Node>("{\"code\":0,\"data\":\"not a node\"}"));
         }
 
-        /// <summary>Job 9: spaces, nodes, folder listings and trees.</summary>
+        /// <summary>Spaces, nodes, folder listings and trees.</summary>
         [Fact]
         public void BrowseSpaces()
         {
@@ -149,7 +149,7 @@ namespace kabala.tests
             Assert.Empty((JArray)tree[0]["children"]);
         }
 
-        /// <summary>Job 10: changes show in listdir, getnodes and on disk.</summary>
+        /// <summary>Changes show in listdir, getnodes and on disk.</summary>
         [Fact]
         public void ChangeNodes()
         {
@@ -174,7 +174,7 @@ namespace kabala.tests
             Assert.Throws<Exception>(() => SpaceManage.rename("@docs/none", "x"));
         }
 
-        /// <summary>Job 11: a file downloads with progress; a partial .kabala file is resumed.</summary>
+        /// <summary>A file downloads with progress; a partial .kabala file is resumed.</summary>
         [Fact]
         public void DownloadFileAndResume()
         {
@@ -203,7 +203,7 @@ namespace kabala.tests
             Assert.False(File.Exists(local + "3"));
         }
 
-        /// <summary>Job 12: KabalaUploader sends the parts by PUT and by form; a held content is instant.</summary>
+        /// <summary>KabalaUploader sends the parts by PUT and by form; a held content is instant.</summary>
         [Fact]
         public void UploadFileInParts()
         {
@@ -253,7 +253,7 @@ namespace kabala.tests
             Assert.False(File.Exists(Disk("@docs/p.bin")));
         }
 
-        /// <summary>Job 13: the sync log lists the changes; lock paths and the explorer URL come back.</summary>
+        /// <summary>The sync log lists the changes; lock paths and the explorer URL come back.</summary>
         [Fact]
         public void SyncLogLocksAndExplorer()
         {
@@ -266,7 +266,7 @@ namespace kabala.tests
             Assert.Equal(standIn.Server.Url + "/explorer", SpaceManage.getKabalaExplorerUrl());
         }
 
-        /// <summary>Job 14: users are listed once and named by uid.</summary>
+        /// <summary>Users are listed once and named by uid.</summary>
         [Fact]
         public void UsersByUid()
         {
@@ -276,7 +276,7 @@ namespace kabala.tests
             Assert.Equal("nobody", KUser.getNameByUid("nobody"));
         }
 
-        /// <summary>Job 15: display time and a node's display JSON.</summary>
+        /// <summary>Display time and a node's display JSON.</summary>
         [Fact]
         public void DisplayTimeAndNode()
         {
