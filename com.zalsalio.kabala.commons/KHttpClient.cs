@@ -102,7 +102,7 @@ namespace com.zalsalio.kabala.commons
                     string stringKeyHeader = "\r\n--" + boundary +
                                              "\r\nContent-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}\r\n";
 
-                    foreach (byte[] formbytes in from key in (from string key in httpmutliform.Keys select key)
+                    foreach (byte[] formbytes in from key in httpmutliform.Keys
                                                 select String.Format(stringKeyHeader, key, httpmutliform[key])
                                                     into formitem
                                                     select System.Text.Encoding.UTF8.GetBytes(formitem))

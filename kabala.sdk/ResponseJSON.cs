@@ -61,8 +61,8 @@ namespace kabala.sdk
             Dictionary<String, Object> map = new Dictionary<String, Object>();
             // Only a JSON object is accepted; an array or invalid text throws instead of returning
             // null.
-            JToken token = JObject.Parse(json);
-            IEnumerator<JProperty> keys = (token as JObject).Properties().GetEnumerator();
+            JObject token = JObject.Parse(json);
+            IEnumerator<JProperty> keys = token.Properties().GetEnumerator();
             while (keys.MoveNext())
             {
                 JProperty key = keys.Current;
